@@ -96,12 +96,12 @@ namespace TextBits
                     string logFilePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\ErrorLog.csv";
                     while (excep.InnerException != null) { excep = excep.InnerException; }
                     if (Properties.Settings.Default.DevMode)
-                        sender.Invoke(new Action(() => MessageBox.Show(excep.Message)));
+                        sender?.Invoke(new Action(() => MessageBox.Show(excep.Message)));
                     try
                     {
                         File.AppendAllText(logFilePath,
                             "\"" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss") + "\"," +
-                            "\"" + excep.Message + "\"," +
+                            "\"" + excep.Message.Replace("\"", "\"\"") + "\"," +
                             "\"" + excep.Source + "\"," +
                             "\"" + excep.TargetSite + "\"" +
                             Environment.NewLine);
@@ -109,7 +109,7 @@ namespace TextBits
                     catch (Exception ex)
                     {
                         if (Properties.Settings.Default.DevMode)
-                            sender.Invoke(new Action(() => MessageBox.Show(ex.Message)));
+                            sender?.Invoke(new Action(() => MessageBox.Show(ex.Message)));
                     }
 
                     if (Properties.Settings.Default.DevMode || silent ||
@@ -132,7 +132,7 @@ namespace TextBits
                             try
                             {
                                 File.AppendAllText(logFilePath, "\"" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss") + "\"," +
-                                    "\"While sending error info message - " + ex.Message + "\"," +
+                                    "\"While sending error info message - " + ex.Message.Replace("\"", "\"\"") + "\"," +
                                     "\"" + ex.Source + "\"," +
                                     "\"" + ex.TargetSite + "\"" +
                                     Environment.NewLine);
@@ -163,11 +163,13 @@ namespace TextBits
                 WebResponse response = request.GetResponse();
                 if (((HttpWebResponse)response).StatusCode == HttpStatusCode.OK)
                 {
-                    Stream respStream = response.GetResponseStream();
-                    StreamReader reader = new StreamReader(respStream);
-                    lastVerStr = reader.ReadToEnd();
-                    reader.Close(); reader.Dispose();
-                    respStream.Close(); respStream.Dispose();
+                    using (Stream respStream = response.GetResponseStream())
+                    using (StreamReader reader = new StreamReader(respStream))
+                    {
+                        lastVerStr = reader.ReadToEnd();
+                        reader.Close(); reader.Dispose();
+                        respStream.Close(); respStream.Dispose();
+                    }
                 }
                 response.Close();
 
@@ -213,19 +215,21 @@ namespace TextBits
                     if (File.Exists(setupPath))
                         File.Delete(setupPath);
 
-                    Stream respStream = response.GetResponseStream();
                     byte[] buffer = new byte[256];
-                    FileStream sw = new FileStream(setupPath, FileMode.Create);
-                    int len = 0;
-                    do
+                    using (Stream respStream = response.GetResponseStream())
+                    using (FileStream sw = new FileStream(setupPath, FileMode.Create))
                     {
-                        len = respStream.Read(buffer, 0, buffer.Length);
-                        if (len > 0)
-                            sw.Write(buffer, 0, len);
+                        int len = 0;
+                        do
+                        {
+                            len = respStream.Read(buffer, 0, buffer.Length);
+                            if (len > 0)
+                                sw.Write(buffer, 0, len);
+                        }
+                        while (len != 0);
+                        respStream.Close(); respStream.Dispose();
+                        sw.Close(); sw.Dispose();
                     }
-                    while (len != 0);
-                    respStream.Close(); respStream.Dispose();
-                    sw.Close(); sw.Dispose();
                     savePath = setupPath;
                 }
                 response.Close();
@@ -273,18 +277,20 @@ namespace TextBits
                 requestStream.Close();
 
                 WebResponse response = request.GetResponse();
-                Stream respStream = response.GetResponseStream();
-                StreamReader reader = new StreamReader(respStream);
-                string rtJson = reader.ReadToEnd();
-                Dictionary<string, string> rt = serializer.Deserialize<Dictionary<string, string>>(rtJson);
-                reader.Close(); reader.Dispose();
-                respStream.Close(); respStream.Dispose();
-
-                //HANDLE RESULTS
-                if (rt["d"] != "OK")
+                using (Stream respStream = response.GetResponseStream())
+                using (StreamReader reader = new StreamReader(respStream))
                 {
-                    //Throw exception, but log it of course
-                    throw new Exception(rt["d"]);
+                    string rtJson = reader.ReadToEnd();
+                    Dictionary<string, string> rt = serializer.Deserialize<Dictionary<string, string>>(rtJson);
+                    reader.Close(); reader.Dispose();
+                    respStream.Close(); respStream.Dispose();
+
+                    //HANDLE RESULTS
+                    if (rt["d"] != "OK")
+                    {
+                        //Throw exception, but log it of course
+                        throw new Exception(rt["d"]);
+                    }
                 }
             }
 
@@ -295,7 +301,7 @@ namespace TextBits
         {
             String hostURL = Properties.Settings.Default.DevMode ?
                 Properties.Resources.ComputeURLLocalHost : Properties.Resources.ComputeURLHost;
-            string newURL = "http://" + hostURL + relativeURL;
+            string newURL = (Properties.Settings.Default.DevMode ? "http://" : "https://") + hostURL + relativeURL;
             return newURL;
         }
 

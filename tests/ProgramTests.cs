@@ -64,6 +64,9 @@ namespace TextBits.Tests
         [Fact]
         public void LatestVersionIsCheckedAndDownloadedFromTheComputeServer()
         {
+            Settings.Default["DevMode"] = false;
+            Assert.StartsWith("https://compute", (string)typeof(Program).GetMethod("GetComputeURL",
+                BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { "" }));
             Settings.Default["DevMode"] = true;
             string setupPath = typeof(frmMain).Assembly.Location;
             using (ComputeServer.Start(setupPath, null))

@@ -51,11 +51,11 @@ namespace TextBits
         {
             get
             {
-                return "Version: " + _thisembly.Version.ToString();
+                return "Version: " + _thisAssembly.Version.ToString();
             }
         }
 
-        private static AssemblyName _thisembly = Assembly.GetEntryAssembly().GetName();
+        private static AssemblyName _thisAssembly = Assembly.GetEntryAssembly().GetName();
 
         // catches all unhandled exceptions
         private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
@@ -245,7 +245,7 @@ namespace TextBits
         private static void ProcessRemoteException(Exception excep, string logFilePath)
         {
             string logFileContents = File.Exists(logFilePath) ? File.ReadAllText(logFilePath) : "";
-            string version = _thisembly.Version.ToString();
+            string version = _thisAssembly.Version.ToString();
 
             String url = GetComputeURL(Properties.Resources.SendErrorReportURL);
             WebRequest request = WebRequest.Create(url);
@@ -253,7 +253,7 @@ namespace TextBits
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             string inputJson = serializer.Serialize(new
             {
-                app = _thisembly.Name,
+                app = _thisAssembly.Name,
                 ver = version,
                 errMessage = excep.Message,
                 errSource = excep.Source,
